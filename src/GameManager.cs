@@ -3,14 +3,6 @@ using Godot;
 //GameManager：全局单例，通过 Instance 全程序调用
 //作用：游戏状态、分数、换场景、重新开始、暂停、死亡结束；菜单控制器用组名查找
 
-public enum GameState
-{
-    InMenu,
-    Playing,
-    Paused,
-    GameOver
-}
-
 public partial class GameManager : Node
 {
     [Export]//Export 是 Inspector 暴露字段
