@@ -60,6 +60,8 @@ public class SceneTree : GodotObject
         PhysicsDelta = delta;
         foreach (var node in Processable()) Guard(() => node._PhysicsProcess(delta));
         ProcessTimers(true, delta);
+        // As in the engine, deferred calls also run between the physics and the process step.
+        FlushCalls();
 
         ProcessTimers(false, delta);
         foreach (var node in Processable())
@@ -86,6 +88,21 @@ public class SceneTree : GodotObject
 
     private void Flush()
     {
+        FlushCalls();
+        foreach (var item in _toRedraw.ToArray())
+            if (IsInstanceValid(item)) Guard(item.Redraw);
+        _toRedraw.Clear();
+        while (_toFree.Count > 0)
+        {
+            var node = _toFree[0];
+            _toFree.RemoveAt(0);
+            node.FreeNow();
+        }
+    }
+
+    /// <summary>Deferred calls and posted continuations, also those queued while flushing.</summary>
+    private void FlushCalls()
+    {
         bool ran = true;
         while (ran)
         {
@@ -100,15 +117,6 @@ public class SceneTree : GodotObject
                 Guard(work);
                 ran = true;
             }
-        }
-        foreach (var item in _toRedraw.ToArray())
-            if (IsInstanceValid(item)) Guard(item.Redraw);
-        _toRedraw.Clear();
-        while (_toFree.Count > 0)
-        {
-            var node = _toFree[0];
-            _toFree.RemoveAt(0);
-            node.FreeNow();
         }
     }
 
