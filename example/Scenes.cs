@@ -30,11 +30,16 @@ public static class Scenes
     public static SceneTree Start(string scenePath, string leaderboardUrl = null)
     {
         Register();
+        return Start(ResourceLoader.Load<PackedScene>(scenePath), leaderboardUrl);
+    }
+
+    public static SceneTree Start(PackedScene scene, string leaderboardUrl = null)
+    {
         var tree = new SceneTree();
         var leaderboard = new OnlineLeaderboard { Name = "OnlineLeaderboard" };
         if (leaderboardUrl != null)
             leaderboard.ServerUrl = leaderboardUrl;
-        tree.Start(ResourceLoader.Load<PackedScene>(scenePath),
+        tree.Start(scene,
             new GameManager { Name = "GameManager" },
             new Currency { Name = "Currency" },
             new AudioManager
