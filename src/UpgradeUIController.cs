@@ -230,9 +230,10 @@ public partial class UpgradeUIController : Control
 		// Checked here so the player gets a specific message before TryBuyUpgrade is called.
 		if (cur.Current < cost)
 		{
+			// UpdateButtons rewrites the info label, so the message is set after it.
+			UpdateButtons();
 			if (_infoLabel != null)
 				_infoLabel.Text = "Not enough Pumpkins!.";
-			UpdateButtons();
 			return;
 		}
 
@@ -240,9 +241,9 @@ public partial class UpgradeUIController : Control
 
 		if (!success)
 		{
+			UpdateButtons();
 			if (_infoLabel != null)
 				_infoLabel.Text = "Was not able to buy this upgrade!.";
-			UpdateButtons();
 			return;
 		}
 
