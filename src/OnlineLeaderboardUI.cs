@@ -222,9 +222,10 @@ public partial class OnlineLeaderboardUI : PanelContainer {
 			}
 			
 			_passwordInput.Text = "";
-            SetStatus("Registered and logged in.");
 			UpdateAuthUi();
+			// RefreshAsync sets its own status, so the result is shown after it.
 			await RefreshAsync();
+            SetStatus("Registered and logged in.");
 		} catch (Exception ex) {
 			SetStatus("Registration failed: " + ex.Message);
 		} finally { 
@@ -252,9 +253,9 @@ public partial class OnlineLeaderboardUI : PanelContainer {
 			}
 				
 			_passwordInput.Text = "";
-			SetStatus("Logged in.");
 			UpdateAuthUi();
 			await RefreshAsync();
+			SetStatus("Logged in.");
 		} catch (Exception) {
 			SetStatus("Login failed.");
 		} finally {
