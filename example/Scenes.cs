@@ -166,7 +166,7 @@ public static class Scenes
 
     private static PlayerController BuildPlayer()
     {
-        var player = new PlayerController { Name = "Player", MaxHealth = 10, MoveSpeed = 100f, Damage = 1, ShowAttackDebug = false };
+        var player = new PlayerController { Name = "Player", MaxHealth = 20, MoveSpeed = 100f, Damage = 1, ShowAttackDebug = false };
         player.AddChild(new Camera2D { Name = "Camera2D" });
         player.AddChild(new AnimatedSprite2D
         {

@@ -218,7 +218,7 @@ public class GameplayTests : GameTest
     {
         StartZombies(1);
         Tree.Step();
-        Assert.Equal("HP: 10 / 10", Text("/root/Main/PlayerHud/Root/HealthLabel"));
+        Assert.Equal("HP: 20 / 20", Text("/root/Main/PlayerHud/Root/HealthLabel"));
         Assert.Equal("Pumpkins: 0", Text("/root/Main/PlayerHud/Root/PumpkinsLabel"));
         Assert.False(Shown("/root/Main/PlayerHud/Root/SpeedLabel"));
 
@@ -295,7 +295,7 @@ public class GameplayTests : GameTest
         Assert.Equal(1, WaveManager.Instance.CurrentWave);
         Assert.Equal(0, Currency.Instance.Current);
         Assert.Equal(0, UpgradeManager.Instance.GetLevel(UpgradeManager.Instance.AllUpgrades[0]));
-        Assert.Equal(10, Player.CurrentHealth);
+        Assert.Equal(20, Player.CurrentHealth);
 
         Start(Scenes.MainMenu);
         Assert.Equal(1, GameManager.Instance.BestWave);

@@ -100,8 +100,8 @@ public class RulesTests : GameTest
         Buy(UpgradeType.AttackSpeed, 10f);
         Buy(UpgradeType.Knockback, 100f);
 
-        Assert.Equal(12, player.MaxHealth);
-        Assert.Equal(12, player.CurrentHealth);
+        Assert.Equal(22, player.MaxHealth);
+        Assert.Equal(22, player.CurrentHealth);
         Assert.Equal(110f, player.MoveSpeed);
         Assert.Equal(0.8f, player.Armor);
         Assert.Equal(7f, player.AttackSpeedMultiplier);
@@ -143,7 +143,7 @@ public class RulesTests : GameTest
         StartQuiet();
         Tree.Step();
         var player = Player;
-        player.CurrentHealth = 7;
+        player.CurrentHealth = player.MaxHealth - 3;
         Pickup Drop(string scene, PickupType type, int amount, float x)
         {
             var pickup = ResourceLoader.Load<PackedScene>(scene).Instantiate<Pickup>();
@@ -160,7 +160,7 @@ public class RulesTests : GameTest
         Tree.Step();
 
         Assert.Equal(3, Currency.Instance.Current);
-        Assert.Equal(10, player.CurrentHealth);
+        Assert.Equal(player.MaxHealth, player.CurrentHealth);
         Assert.Equal(3, WaveManager.Instance.CurrentWaveCurrencyCollected);
         Assert.Equal(3, WaveManager.Instance.CurrentWaveHealthCollected);
         Assert.True(GodotObject.IsInstanceValid(far));
