@@ -15,9 +15,6 @@ public partial class MainMenuController : Control
 
         _start = GetNodeOrNull<Button>(StartButtonPath);
         if (_start != null)
-        {
             _start.Pressed += () => GameManager.Instance?.StartGame();
-            _start.GrabFocus();
-        }
     }
 }

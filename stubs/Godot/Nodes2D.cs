@@ -248,12 +248,6 @@ public class AnimatedSprite2D : Node2D
         _playing = true;
     }
 
-    public void Stop()
-    {
-        _playing = false;
-        _elapsed = 0;
-    }
-
     /// <summary>A non-looping animation finishes after frames / (fps x SpeedScale) seconds.</summary>
     internal override void EngineProcess(double delta)
     {

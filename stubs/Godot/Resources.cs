@@ -53,8 +53,6 @@ public static class OS
 {
     /// <summary>Stand-in only: the folder user:// maps to; the host can set it.</summary>
     public static string UserDataDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "godot-game");
-
-    public static string GetUserDataDir() => UserDataDir;
 }
 
 public static class ProjectSettings

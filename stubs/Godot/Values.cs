@@ -9,7 +9,6 @@ namespace Godot
     public enum Error
     {
         Ok = 0,
-        Failed = 1,
         FileNotFound = 7,
         CantOpen = 19
     }
@@ -17,8 +16,6 @@ namespace Godot
     public enum PropertyHint
     {
         None = 0,
-        Range = 1,
-        Enum = 2,
         Flags = 6
     }
 
@@ -105,12 +102,9 @@ namespace Godot
         public static implicit operator Variant(bool from) => new(from);
         public static implicit operator Variant(int from) => new(from);
         public static implicit operator Variant(long from) => new(from);
-        public static implicit operator Variant(float from) => new(from);
         public static implicit operator Variant(double from) => new(from);
         public static implicit operator Variant(string from) => new(from);
         public static implicit operator Variant(Vector2 from) => new(from);
-        public static implicit operator Variant(StringName from) => new(from);
-        public static implicit operator Variant(GodotObject from) => new(from);
 
         public T As<T>() => (T)As(typeof(T));
 
