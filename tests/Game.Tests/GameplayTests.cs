@@ -198,6 +198,9 @@ public class GameplayTests : GameTest
         Assert.True(offered.Count > 1);
 
         Input.ConnectJoypad(0);
+        Tap("move_left");
+        Assert.True(Get<Button>("/root/Main/UpgradeUI/Option3").HasFocus());
+        Tap("move_right");
         Tap("move_right");
         Assert.True(Get<Button>("/root/Main/UpgradeUI/Option2").HasFocus());
         int levels = UpgradeManager.Instance.AllUpgrades.Sum(UpgradeManager.Instance.GetLevel);
