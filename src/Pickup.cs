@@ -11,13 +11,8 @@ public partial class Pickup : Node2D
     public PickupType Type { get; set; } = PickupType.Currency;
     public int Amount { get; set; } = 1;
 
-    private bool _collected = false;
-
     public override void _PhysicsProcess(double delta)
     {
-        if (_collected)
-            return;
-
         var player = GetTree().GetFirstNodeInGroup("Player") as PlayerController;
         if (player == null || !GodotObject.IsInstanceValid(player) || player.IsDead)
             return;
@@ -43,7 +38,6 @@ public partial class Pickup : Node2D
             player.CurrentHealth += healthGained;
         }
 
-        _collected = true;
         WaveManager.Instance?.OnPickupCollected(currencyGained, healthGained);
         QueueFree();
     }
