@@ -90,6 +90,7 @@ public partial class GameManager : Node
         OnlineLeaderboard.Instance?.ResetRunLocal();
         CurrentState = GameState.Playing;
         GetTree().ChangeSceneToFile(MainScenePath);
+        CallDeferred(nameof(ResetAfterRestart));
     }
     //返回主菜单
     public void BackToMenu()

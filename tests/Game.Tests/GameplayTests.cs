@@ -52,6 +52,16 @@ public class GameplayTests : GameTest
         Assert.Equal(Scenes.Main, Tree.CurrentScene.SceneFilePath);
         Assert.Equal(GameState.Playing, GameManager.Instance.CurrentState);
         Assert.Equal("res://Audio/Music/gameplay.ogg", Music);
+
+        Currency.Instance.Add(50);
+        Assert.True(UpgradeManager.Instance.TryBuyUpgrade(UpgradeManager.Instance.AllUpgrades[0]));
+        Tap("pause");
+        Click("/root/Main/PauseMenu/BackToMenu");
+        Tree.Step();
+        Click("/root/MainMenu/StartButton");
+        Tree.Step();
+        Assert.Equal(0, Currency.Instance.Current);
+        Assert.Equal(0, UpgradeManager.Instance.GetLevel(UpgradeManager.Instance.AllUpgrades[0]));
     }
 
     [Fact]
