@@ -231,8 +231,6 @@ public class AnimatedSprite2D : Node2D
         remove => RemoveSignalHandler(SignalName.AnimationFinished, value);
     }
 
-    public bool IsPlaying() => _playing;
-
     /// <summary>Playing the animation that is already playing does not restart it.</summary>
     public void Play(StringName name = null, float customSpeed = 1f, bool fromEnd = false)
     {

@@ -52,7 +52,7 @@ public static class ResourceLoader
 public static class OS
 {
     /// <summary>Stand-in only: the folder user:// maps to; the host can set it.</summary>
-    public static string UserDataDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "godot-game");
+    public static string UserDataDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "godot-game");
 }
 
 public static class ProjectSettings

@@ -59,7 +59,6 @@ namespace Godot
     {
         private readonly string _value;
 
-        public StringName() : this("") { }
         public StringName(string name) => _value = name ?? "";
 
         public bool IsEmpty => _value.Length == 0;
@@ -79,7 +78,6 @@ namespace Godot
     {
         private readonly string _path;
 
-        public NodePath() : this("") { }
         public NodePath(string path) => _path = path ?? "";
 
         public bool IsEmpty => _path.Length == 0;

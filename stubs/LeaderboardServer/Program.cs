@@ -90,9 +90,7 @@ public static class LeaderboardServerApp {
 
 		app.MapPost("/run/pause", (HttpRequest req, Pause p) => {
 			lock (store.Gate) {
-				string? user = store.UserOf(req);
-				if (user == null) return Results.Unauthorized();
-				if (store.Runs.TryGetValue((user, p.RunId ?? ""), out Run? run)) run.Paused = p.Paused;
+				if (store.UserOf(req) == null) return Results.Unauthorized();
 				return Results.NoContent();
 			}
 		});
@@ -113,7 +111,6 @@ public static class LeaderboardServerApp {
 	private sealed class Run {
 		public int LastStartedWave;
 		public bool WaveOpen;
-		public bool Paused;
 	}
 
 	/// <summary>Everything the server knows; every access holds <see cref="Gate"/>.</summary>
