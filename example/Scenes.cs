@@ -183,7 +183,6 @@ public static class Scenes
         player.AddChild(new FootstepController
         {
             Name = "FootstepController",
-            BodyPath = "",
             FootstepClips = new[] { Sound("res://Audio/Sfx/step_1.wav"), Sound("res://Audio/Sfx/step_2.wav") },
         });
         return player;

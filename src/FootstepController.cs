@@ -7,7 +7,7 @@ using Godot;
 /// </summary>
 public partial class FootstepController : Node
 {
-    [Export] public NodePath BodyPath { get; set; }
+    [Export] public NodePath BodyPath { get; set; } = "";
 
     [Export] public AudioStream[] FootstepClips { get; set; }
 

@@ -6,10 +6,10 @@ using Godot;
 public partial class WaveHudController : CanvasLayer
 {
     [Export]
-    public NodePath WaveTitlePath { get; set; }
+    public NodePath WaveTitlePath { get; set; } = "";
 
     [Export]
-    public NodePath WaveSubtitlePath { get; set; }
+    public NodePath WaveSubtitlePath { get; set; } = "";
 
     [Export]
     public float IntroDuration { get; set; } = 2.0f;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 public partial class WaveManager : Node
 {
-	[Export] public NodePath SpawnManagerPath { get; set; }
+	[Export] public NodePath SpawnManagerPath { get; set; } = "";
 
 	[Export] public EnemyTypeConfig[] EnemyTypes { get; set; } = Array.Empty<EnemyTypeConfig>();
 
