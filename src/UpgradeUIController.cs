@@ -8,10 +8,12 @@ public partial class UpgradeUIController : Control
 	[Export]
 	public NodePath[] OptionButtonPaths { get; set; } = Array.Empty<NodePath>();
 	[Export]
-	public NodePath InfoLabelPath { get; set; }
+	public NodePath InfoLabelPath { get; set; } = "";
 	
 	private Button[] _buttons;
 	private Label _infoLabel;
+	// A purchase message shown instead of the prompt until the next purchase or new choices.
+	private string _message;
 	private Upgrade[] _currentChoices = Array.Empty<Upgrade>();
 	private RandomNumberGenerator _rng;
 	
@@ -100,6 +102,7 @@ public partial class UpgradeUIController : Control
 			RollUpgradeForSlot(i);
 		}
 		
+		_message = null;
 		UpdateButtons();
 		
 		Show();
@@ -181,7 +184,7 @@ public partial class UpgradeUIController : Control
 		int pumpkins = cur.Current;
 		
 		if (_infoLabel != null)
-			_infoLabel.Text = $"Select a upgrade (Pumpkins: {pumpkins})";
+			_infoLabel.Text = _message ?? $"Select a upgrade (Pumpkins: {pumpkins})";
 		
 		for (int i = 0; i < _buttons.Length; i++)
 		{
@@ -230,10 +233,8 @@ public partial class UpgradeUIController : Control
 		// Checked here so the player gets a specific message before TryBuyUpgrade is called.
 		if (cur.Current < cost)
 		{
-			// UpdateButtons rewrites the info label, so the message is set after it.
+			_message = "Not enough Pumpkins!.";
 			UpdateButtons();
-			if (_infoLabel != null)
-				_infoLabel.Text = "Not enough Pumpkins!.";
 			return;
 		}
 
@@ -241,14 +242,14 @@ public partial class UpgradeUIController : Control
 
 		if (!success)
 		{
+			_message = "Was not able to buy this upgrade!.";
 			UpdateButtons();
-			if (_infoLabel != null)
-				_infoLabel.Text = "Was not able to buy this upgrade!.";
 			return;
 		}
 
 		// Only the bought slot is rerolled; the other offers stay in place.
 		RollUpgradeForSlot(index);
+		_message = null;
 		UpdateButtons();
 	}
 
