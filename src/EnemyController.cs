@@ -249,7 +249,8 @@ public partial class EnemyController : Character
     }
     else
     {
-      Velocity = desiredVelocity;
+      // While attacking the enemy holds still, as the avoidance path does.
+      Velocity = _isAttacking ? Vector2.Zero : desiredVelocity;
       MoveAndSlide();
       UpdateAnimation();
     }
@@ -486,7 +487,8 @@ public partial class EnemyController : Character
       if (newSign != _facingX && _flipTimer >= DirectionFlipCooldown)
       {
         _facingX = newSign;
-        _anim.FlipH = _facingX < 0;
+        if (_anim != null)
+          _anim.FlipH = _facingX < 0;
         _flipTimer = 0f;
       }
     }

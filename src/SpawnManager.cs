@@ -127,16 +127,13 @@ public partial class SpawnManager : Node2D
         // its first frame.
         enemy.GlobalPosition = spawnPos;
 
-        if (config != null)
-        {
-            // Truncates toward zero after scaling, so a low multiplier can leave MaxHealth or
-            // Damage at 0.
-            enemy.MaxHealth = (int)(enemy.MaxHealth * config.HealthMultiplier * healthScale);
-            // Refills health after MaxHealth changes so the enemy starts at full scaled health.
-            enemy.CurrentHealth = enemy.MaxHealth;
-            enemy.Damage = (int)(enemy.Damage * config.DamageMultiplier * damageScale);
-            enemy.MoveSpeed *= config.MoveSpeedMultiplier * speedScale;
-        }
+        // Without a config only the scale factors apply. Truncates toward zero after scaling, so a
+        // low multiplier can leave MaxHealth or Damage at 0.
+        enemy.MaxHealth = (int)(enemy.MaxHealth * (config?.HealthMultiplier ?? 1f) * healthScale);
+        // Refills health after MaxHealth changes so the enemy starts at full scaled health.
+        enemy.CurrentHealth = enemy.MaxHealth;
+        enemy.Damage = (int)(enemy.Damage * (config?.DamageMultiplier ?? 1f) * damageScale);
+        enemy.MoveSpeed *= (config?.MoveSpeedMultiplier ?? 1f) * speedScale;
 
         // Enemies are added to the current scene.
         GetTree().CurrentScene.AddChild(enemy);
