@@ -366,6 +366,13 @@ public partial class PlayerController : Character
         if (_isDead) return;
         _isDead = true;
         Velocity = Vector2.Zero;
+        // Physics stops with death, so a jump in progress lands at once: at height 0, UpdateJump
+        // restores the collision layers and the sprite.
+        if (_isJumping)
+        {
+            _jumpHeight = 0f;
+            UpdateJump(0);
+        }
         if (_anim != null)
         {
             // Проигрываем "death" только один раз
