@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 public partial class OnlineLeaderboardUI : PanelContainer {
 	[Export] public NodePath StatusLabelPath { get; set; }
@@ -177,7 +178,7 @@ public partial class OnlineLeaderboardUI : PanelContainer {
 
 	// ── Hálózati műveletek ──────────────────────────────────────────────────
 
-	private async System.Threading.Tasks.Task RefreshAsync() {
+	private async Task RefreshAsync() {
 		var logic = Logic;
 		if (logic == null) { SetStatus("Logic missing."); return; }
 
@@ -200,7 +201,7 @@ public partial class OnlineLeaderboardUI : PanelContainer {
 		}
 	}
 
-	private async System.Threading.Tasks.Task RegisterAsync() {
+	private async Task RegisterAsync() {
         var logic = Logic;
         if (logic == null) { SetStatus("Logic missing."); return; }
 
@@ -233,7 +234,7 @@ public partial class OnlineLeaderboardUI : PanelContainer {
 		}
     }
 
-	private async System.Threading.Tasks.Task LoginAsync() {
+	private async Task LoginAsync() {
         var logic = Logic;
         if (logic == null) { SetStatus("Logic missing."); return; }
 
@@ -263,7 +264,7 @@ public partial class OnlineLeaderboardUI : PanelContainer {
 		}
     }
 
-	private async System.Threading.Tasks.Task DeleteAccountAsync() {
+	private async Task DeleteAccountAsync() {
         var logic = Logic;
         if (logic == null) { SetStatus("Logic missing."); return; }
         if (!logic.IsLoggedIn) { SetStatus("Login to delete account."); return; }

@@ -1,5 +1,6 @@
 using Godot;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 public partial class UpgradeManager : Node
@@ -9,8 +10,8 @@ public partial class UpgradeManager : Node
 
     [Export] public float GlobalCostMultiplier { get; set; } = 0.75f;
     private float _baseGlobalCostMultiplier = 1f;
-    private System.Collections.Generic.Dictionary<string, int> _levels = new System.Collections.Generic.Dictionary<string, int>();
-    private readonly System.Collections.Generic.List<string> _boughtSinceLastWaveStart = new System.Collections.Generic.List<string>();
+    private Dictionary<string, int> _levels = new Dictionary<string, int>();
+    private readonly List<string> _boughtSinceLastWaveStart = new List<string>();
 
     public override void _Ready()
     {
@@ -49,7 +50,7 @@ public partial class UpgradeManager : Node
         if (!IsInstanceValid(this)) return null;
         var tree = GetTree();
         if (tree == null) return null;
-        return GetTree().GetFirstNodeInGroup("Player") as PlayerController;
+        return tree.GetFirstNodeInGroup("Player") as PlayerController;
     }
 
     public int GetLevel(Upgrade upg)
@@ -79,7 +80,7 @@ public partial class UpgradeManager : Node
         // With too few upgrades, all of them come back in array order, not shuffled.
         if (pool.Count <= count) return pool.ToArray();
 
-        var result = new System.Collections.Generic.List<Upgrade>();
+        var result = new List<Upgrade>();
         while (result.Count < count && pool.Count > 0)
         {
             int idx = rng.RandiRange(0, pool.Count - 1);

@@ -488,7 +488,7 @@ public partial class WaveManager : Node
 
 		if (available.Count == 0)
 		{
-			GD.PrintErr($"WaveManager: keine EnemyTypes für diese Wave konfiguriert");
+			GD.PrintErr("WaveManager: keine EnemyTypes für diese Wave konfiguriert");
 			return result;
 		}
 
@@ -620,7 +620,7 @@ public partial class WaveManager : Node
 			.Select(g => new { Id = g.Key, Count = g.Count() })
 			.ToList();
 
-		GD.Print($"=====================================");
+		GD.Print("=====================================");
 		GD.Print($"Wave {CurrentWave} Komposition:");
 		foreach (var entry in waveCounts)
 		{
