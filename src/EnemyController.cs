@@ -389,13 +389,13 @@ public partial class EnemyController : Character
     _knockbackTimeTotal = KnockbackDuration;
     _knockbackTimer = KnockbackDuration;
 
-    float falloffMul = 1f;
+    float knockbackMul = 1f;
     if (_playerController != null && !_playerController.IsDead)
     {
       // A negative player multiplier is clamped to 0, giving no push rather than a reversed one.
-      falloffMul = Mathf.Max(0f, _playerController.KnockbackMultiplier);
+      knockbackMul = Mathf.Max(0f, _playerController.KnockbackMultiplier);
     }
-    _knockbackBaseSpeed = KnockbackSpeed * falloffMul;
+    _knockbackBaseSpeed = KnockbackSpeed * knockbackMul;
     // This timer runs at the same time as the knockback timer, so it covers the push plus the
     // standstill. With the defaults, 0.12 + 0.18 = 0.30 s in total, leaving 0.18 s of standing
     // still after the push ends.

@@ -194,9 +194,9 @@ public partial class PlayerController : Character
         // Ждем задержку удара
         if (AttackHitDelay > 0.0f)
         {
-            // The timer ignores time scale: the third argument is false. The second argument,
-            // true, lets it run while the tree is paused. The wind-up delay therefore stays in
-            // real time, even when AttackSpeedMultiplier speeds up the animation.
+            // The second argument, true, lets the timer run while the tree is paused; the third,
+            // false, counts it in process frames. The wind-up delay does not shrink when
+            // AttackSpeedMultiplier speeds up the animation.
             await ToSignal(GetTree().CreateTimer(AttackHitDelay, true, false), "timeout");
         }
         
@@ -282,8 +282,7 @@ public partial class PlayerController : Character
         // jump must also restore them, or the player stays non-colliding.
         SetCollisionLayerValue(2, true); // Enable jumping layer
         SetCollisionMaskValue(1, false); // Ignore enemies and environment
-        Vector2 targetScale = _baseSpriteScale * 1.1f; 
-        _anim.Scale = targetScale;
+        _anim.Scale = _baseSpriteScale * 1.1f;
         _anim.Play("jump_up");
         _audio?.PlayJump();
     }
@@ -412,14 +411,14 @@ public partial class PlayerController : Character
         // Вершины трапеции зоны удара
         Vector2 innerTopLeft = origin + forward * 0f + right * (-halfInner);
         Vector2 innerTopRight = origin + forward * 0f + right * (halfInner);
-        Vector2 innerBottomRight = origin + forward * AttackRange + right * (halfOuter);
-        Vector2 innerBottomLeft = origin + forward * AttackRange + right * (-halfOuter);
+        Vector2 outerBottomRight = origin + forward * AttackRange + right * (halfOuter);
+        Vector2 outerBottomLeft = origin + forward * AttackRange + right * (-halfOuter);
 
 
         // Рисуем линии
         DrawLine(innerTopLeft, innerTopRight, AttackDebugColor, AttackDebugLineWidth);
-        DrawLine(innerTopRight, innerBottomRight, AttackDebugColor, AttackDebugLineWidth);
-        DrawLine(innerBottomRight, innerBottomLeft, AttackDebugColor, AttackDebugLineWidth);
-        DrawLine(innerBottomLeft, innerTopLeft, AttackDebugColor, AttackDebugLineWidth);
+        DrawLine(innerTopRight, outerBottomRight, AttackDebugColor, AttackDebugLineWidth);
+        DrawLine(outerBottomRight, outerBottomLeft, AttackDebugColor, AttackDebugLineWidth);
+        DrawLine(outerBottomLeft, innerTopLeft, AttackDebugColor, AttackDebugLineWidth);
     }
 }
