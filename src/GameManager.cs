@@ -18,9 +18,9 @@ public partial class GameManager : Node
 
     public GameState CurrentState { get; private set; } = GameState.InMenu;//当前游戏状态
 
-    private const string SavePath = "user://score.cfg";//存档文件路径（位于 user:// 目录）
-    private const string Section = "score";//配置裡的节名 [score]
-    private const string KeyBestWave = "best_wave";//节内键名 best_wave
+    internal const string SavePath = "user://score.cfg";//存档文件路径（位于 user:// 目录）
+    internal const string Section = "score";//配置裡的节名 [score]
+    internal const string KeyBestWave = "best_wave";//节内键名 best_wave
     public int BestWave { get; private set; } = 0;//历史最高波次（私有 set，外部只能通过 TrySetBestWave/LoadScore 修改）
     public int LastRunWave { get; private set; } = 0;//本局结束时到达的波次，供游戏结束菜单显示
 
